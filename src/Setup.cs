@@ -244,6 +244,9 @@ static class Setup
                 StringComparison.OrdinalIgnoreCase))
                 Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
         }
+        // 안내 창이 떠 있는 동안엔 Uninstall.exe가 아직 돌고 있으니, 안내를 닫은 뒤에 지우기 시작해요.
+        if (!silent) MessageBox.Show("제거했어요.", "빠른 탐색기 제거",
+            MessageBoxButtons.OK, MessageBoxIcon.Information);
         // 지금 실행 중인 Uninstall.exe·FastExplorer.exe는 스스로 지울 수 없어서,
         // 프로세스를 끝낸 뒤 잠깐 기다렸다가 폴더를 지워요. 창을 숨긴 cmd로 돌려요.
         // 경로에 %가 있으면 cmd가 환경 변수로 풀어 버리므로 그때는 돌리지 않아요.
@@ -253,8 +256,6 @@ static class Setup
             Process.Start(new ProcessStartInfo("cmd.exe",
                 "/c timeout /t 2 /nobreak > nul & rmdir /s /q \"" + root + "\"")
             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
-        if (!silent) MessageBox.Show("제거했어요.", "빠른 탐색기 제거",
-            MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
 }

@@ -37,6 +37,14 @@ public class SetupTests : IDisposable
         }
     }
 
+    // Waits for a dialog's button, found by its own window name, then runs the xdotool action on it.
+    static void OnButton(string button, string action)
+    {
+        using (var p = Process.Start(new ProcessStartInfo("xdotool",
+            "search --sync --onlyvisible --name ^" + button + "$ " + action) { UseShellExecute = false }))
+            if (!p.WaitForExit(30000)) { p.Kill(); Assert.Fail("no " + button + " button"); }
+    }
+
     static byte[] Embedded()
     {
         using (var s = Assembly.LoadFrom(SetupExe).GetManifestResourceStream("FastExplorer.exe"))
@@ -116,5 +124,30 @@ public class SetupTests : IDisposable
 
         Assert.Equal(0, Run(Path.Combine(mine, "Uninstall.exe"), "/uninstall", "/S"));
         Assert.Equal(other, Value("InstallLocation"));
+    }
+
+    [Fact]
+    public void InteractiveUninstallDeletesFolderOnlyAfterLastMessage()
+    {
+        var dir = Path.Combine(root, "app");
+        Assert.Equal(0, Run(SetupExe, "/S", "/dir=" + dir, "/noshortcut", "/noregistry"));
+        using (var p = Process.Start(new ProcessStartInfo("mono",
+            "\"" + Path.Combine(dir, "Uninstall.exe") + "\" /uninstall") { UseShellExecute = false }))
+        {
+            try
+            {
+                OnButton("Yes", "mousemove --window %1 5 5 click 1");
+                OnButton("OK", "");
+                // Uninstall.exe still runs while "제거했어요." is open, so its folder must still be there.
+                Thread.Sleep(3000);
+                Assert.True(Directory.Exists(dir));
+                OnButton("OK", "mousemove --window %1 5 5 click 1");
+                Assert.True(p.WaitForExit(60000));
+                Assert.Equal(0, p.ExitCode);
+            }
+            finally { if (!p.HasExited) p.Kill(); }
+        }
+        for (var i = 0; i < 100 && Directory.Exists(dir); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(dir));
     }
 }
