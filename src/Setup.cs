@@ -134,8 +134,8 @@ static class Setup
     {
         try
         {
-            var shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-            dynamic link = ((dynamic)shell).CreateShortcut(path);
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic link = shell.CreateShortcut(path);
             return (string)link.TargetPath;
         }
         catch { return null; }
